@@ -1,0 +1,5 @@
+using UnityEngine;
+
+// An on-screen key; its object is named by its semitone.
+public class UINote : MonoBehaviour {
+}
