@@ -242,6 +242,7 @@ public static class Engine {
 	public static bool quit;
 
 	public static void NewScene() {
+		roots.ForEach(t => t.gameObject.MarkDestroyed());
 		roots.Clear();
 		coroutines.Clear();
 		prefabs.Clear();

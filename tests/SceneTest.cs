@@ -16,7 +16,6 @@ public abstract class SceneTest : IDisposable {
 	protected Host host;
 
 	protected SceneTest() {
-		Console.SetOut(output);
 		Application.persistentDataPath = data;
 		ChannelManager.LiteVersion = true;
 		ChannelManager.forcePlus = false;
@@ -30,6 +29,7 @@ public abstract class SceneTest : IDisposable {
 
 	protected void Start() {
 		cm = Scene.Build();
+		Console.SetOut(output);
 		host = new Host(cm);
 		Engine.Frame(Host.Step);
 	}
@@ -38,6 +38,16 @@ public abstract class SceneTest : IDisposable {
 	protected string[] Lines(string start) => Output.Split('\n').Select(l => l.TrimEnd()).Where(l => l.StartsWith(start)).ToArray();
 	protected void Forget() => output.GetStringBuilder().Clear();
 	protected T Get<T>(string name) => host.Find(name).GetComponent<T>();
+
+	// Runs frames until the next sound stops; the seconds that took.
+	protected float UntilStop() {
+		int stops = Lines("AudioSource: stop").Length;
+		float seconds = 0;
+		for (; Lines("AudioSource: stop").Length == stops && seconds < 10; seconds += Host.Step) {
+			Engine.Frame(Host.Step);
+		}
+		return seconds;
+	}
 
 	public void Dispose() {
 		Console.SetOut(console);
