@@ -30,7 +30,7 @@ public class FileSelect : MonoBehaviour {
 			GameObject.Destroy(t.gameObject);
 		}
 		fileSelection = new FileInfo(location);
-		if( (fileSelection.Attributes & FileAttributes.Directory) == FileAttributes.Directory ) {
+		if( Directory.Exists(location) ) {
 			directoryInfo = new DirectoryInfo(location);
 		}
 		else {
@@ -107,6 +107,7 @@ public class FileSelect : MonoBehaviour {
 		if(location != "/" && directoryInfo != null && directoryInfo.Parent != null) {
 			directoryInfo = directoryInfo.Parent;
 			location = directoryInfo.FullName;
+			Populate();
 		}
 	}
 	void Start () {
