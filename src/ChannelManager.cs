@@ -594,9 +594,8 @@ public class ChannelManager : MonoBehaviour {
     OMenu.SetActive(true);
     if (filestate == "SAVE") {
       midi.SaveTrack(0);
-    } else {
+    } else if (midi.LoadTrack(0)) {
       ClearTracks();
-      midi.LoadTrack(0);
       midi.ParseTracks();
     }
   }

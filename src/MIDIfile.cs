@@ -217,28 +217,9 @@ public class MIDIfile {
                     }
                     else if (lastStatus == 0xF0 || lastStatus == 0xF7)
                     {
-                        bool sysEx = false;
-                        if (lastStatus == 0xF0)
-                        {
-                            sysEx = true;
-                        }
+                        // A SysEx event is skipped by the length that follows its status.
                         int[] varQm = ReadVariableQuantity(trackNum, trackPos);
-                        trackPos += varQm[0];
-                        // For an 0xF0 event, the loop runs only while the byte before the cursor
-                        // does not match 0xF7 under the mask. It reads one quantity, skips a byte
-                        // and, if still inside the safe range, reads another quantity and ends.
-                        while ((tracks[trackNum][trackPos - 1] & 0xF7) != 0xF7 && sysEx)
-                        {
-                            int[] varQs = ReadVariableQuantity(trackNum, trackPos);
-                            trackPos += varQs[0];
-                            trackPos++;
-                            if (trackPos < tracks[trackNum].Length - 3)
-                            {
-                                int[] varQd = ReadVariableQuantity(trackNum, trackPos);
-                                trackPos += varQd[0];
-                                sysEx = false;
-                            }
-                        }
+                        trackPos += varQm[0] + varQm[1];
                     }
                 } else
                 {
@@ -265,13 +246,13 @@ public class MIDIfile {
 
     /// <summary>
     /// Consumes one data byte for program change and channel pressure (status 0xC0 to 0xDF), and
-    /// two for other channel messages. The second byte is read as str either way. A passed data of
-    /// zero is treated as absent, so the byte is read from the track instead.
+    /// two for other channel messages. The second byte is read as str either way. Without a passed
+    /// data byte (running status passes it), the first is read from the track.
     /// </summary>
-    private void ParseCmd(int status, int data = 0)
+    private void ParseCmd(int status, int data = -1)
     {
         int semi = data;
-        if (data == 0)
+        if (data == -1)
         {
             semi = tracks[trackNum][trackPos] & 0x7F;
             trackPos++;
@@ -430,8 +411,7 @@ public class MIDIfile {
 
     /// <summary>
     /// Writes the header, a track count of one, a division of 0x20 (32), and then the chunk from
-    /// BuildTrack. The chunk length is written as four big-endian bytes, taken from the low 16 bits
-    /// of the length.
+    /// BuildTrack. The chunk length is written as four big-endian bytes.
     /// </summary>
     public bool SaveTrack(int num = 0)
     {
@@ -453,8 +433,8 @@ public class MIDIfile {
             binWriter.Write(TrackID[i]);
         }
         int dByte = trackB.Length;
-        binWriter.Write((byte)0x00);
-        binWriter.Write((byte)0x00);
+        binWriter.Write((byte)(dByte >> 24));
+        binWriter.Write((byte)((dByte & 0xFF0000) / 65536));
         binWriter.Write((byte)((dByte & 0xFF00) / 256));
         binWriter.Write((byte)((dByte & 0xFF)));
         binWriter.Write(trackB);
@@ -463,8 +443,8 @@ public class MIDIfile {
     }
 
     /// <summary>
-    /// One note-on or note-off in editor ticks. CompareTo uses ticks alone, so events on the same
-    /// tick have no defined order after sorting.
+    /// One note-on or note-off in editor ticks. CompareTo orders by ticks, and note-offs before
+    /// note-ons on the same tick, so a note never opens before the one it follows has ended.
     /// </summary>
     public class mEvent: System.IComparable<mEvent>
     {
@@ -485,7 +465,7 @@ public class MIDIfile {
 
         public int CompareTo(mEvent other)
         {
-            return ticks.CompareTo(other.ticks);
+            return ticks != other.ticks ? ticks.CompareTo(other.ticks) : cmd.CompareTo(other.cmd);
         }
     }
 
@@ -646,24 +626,18 @@ public class MIDIfile {
 
 
     /// <summary>
-    /// Encodes a delta time in one byte for values up to 127, otherwise in two. For example, 200
-    /// becomes 0x81 then 0x48.
+    /// Encodes a delta time seven bits a byte, the highest first, with the top bit set on all but
+    /// the last. For example, 200 becomes 0x81 then 0x48.
     /// </summary>
     private byte[] GetVariableQuantity(int val)
     {
-        byte[] vq;
-        if (val > 0x7F)
+        List<byte> vq = new List<byte>();
+        vq.Add((byte)(val & 0x7F));
+        while ((val >>= 7) > 0)
         {
-            vq = new byte[2];
-            vq[0] = (byte)((val / 128) | 128);
-            vq[1] = (byte)(val & 0x7F);
+            vq.Insert(0, (byte)((val & 0x7F) | 128));
         }
-        else
-        {
-            vq = new byte[1];
-            vq[0] = (byte)(val & 0x7F);
-        }
-        return vq;
+        return vq.ToArray();
     }
 
     /// <summary>
