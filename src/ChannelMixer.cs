@@ -78,7 +78,7 @@ public class ChannelMixer : MonoBehaviour {
 	}
 
 	public void Activator(int chann) {
-		if( ChannelManager.LiteVersion && chann > 3 ) {
+		if( ChannelManager.LiteVersion && chann > 2 ) {
 			cManager.modal.OpenModal();
 			return;
 		}

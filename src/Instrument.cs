@@ -54,7 +54,7 @@ public class Instrument : System.IComparable<Instrument> {
 				clip = Resources.Load("wavs/" + wav) as AudioClip;
 			}
 			else {
-				LoadFile(wav);
+				ChannelManager.Instance.StartCoroutine(LoadFile(wav));
 			
 			}
 		}
