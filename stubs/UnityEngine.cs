@@ -355,16 +355,16 @@ public class AudioSource : Component {
 	public AudioClip clip;
 	public float pitch = 1;
 	public float volume = 1;
-	public bool isPlaying { get; private set; }
+	bool playing;
 
 	public void Play() {
-		isPlaying = true;
+		playing = true;
 		Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "AudioSource: play {0} pitch {1:0.###} volume {2:0.###}", clip?.name, pitch, volume));
 	}
 
 	public void Stop() {
-		if (isPlaying) {
-			isPlaying = false;
+		if (playing) {
+			playing = false;
 			Console.WriteLine("AudioSource: stop " + clip?.name);
 		}
 	}
@@ -391,7 +391,6 @@ public static class Mathf {
 	public static float Clamp01(float value) => Clamp(value, 0f, 1f);
 	public static int RoundToInt(float f) => (int)Math.Round(f);
 	public static float Floor(float f) => MathF.Floor(f);
-	public static float Abs(float f) => Math.Abs(f);
 	public static int Abs(int i) => Math.Abs(i);
 	public static float Pow(float f, float p) => MathF.Pow(f, p);
 	public static int Max(int a, int b) => Math.Max(a, b);
