@@ -566,7 +566,7 @@ public class ChannelManager : MonoBehaviour {
   }
 
   public void ChangeBPM(int adjust) {
-    bpm += adjust;
+    bpm = Mathf.Max(bpm + adjust, 1);
     bpmText.text = bpm.ToString("000") + " bpm";
     CalcTickTime();
   }

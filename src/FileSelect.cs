@@ -35,6 +35,9 @@ public class FileSelect : MonoBehaviour {
 		}
 		else {
 			directoryInfo = fileSelection.Directory;
+			while( directoryInfo != null && !directoryInfo.Exists ) {
+				directoryInfo = directoryInfo.Parent;
+			}
 		}
 		int cit = 0;
 		Debug.Log( location );

@@ -36,6 +36,9 @@ public class OptionsTest : SceneTest {
 		host.Do("UpLevel");
 		Assert.Equal(data, cm.fileSelect.fileInput.text);
 		Assert.Equal(top, Listed);
+		host.Do("set fileInput " + Path.Combine(data, "new", "x.mid"));
+		host.Do("ManualSet");
+		Assert.Equal(top, Listed);
 	}
 
 	[Fact]

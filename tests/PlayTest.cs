@@ -96,6 +96,8 @@ public class PlayTest : SceneTest {
 		host.Do("ChangeBPM 10");
 		Assert.Equal("110 bpm", cm.bpmText.text);
 		Assert.Equal(60f / 110 / 32, ChannelManager.ticktime, 6);
+		host.Do("ChangeBPM -200");
+		Assert.Equal("001 bpm", cm.bpmText.text);
 	}
 
 	[Fact]
