@@ -46,7 +46,9 @@ public class ChannelEditor : MonoBehaviour
 		if (isDragging) {
 			float mult = 800f / Screen.width; // Pixel to unit ratio
 			dragnote.duration = (int)Mathf.Clamp((Input.mousePosition.x - dragStart) * mult / zoommulti,8,128);
-			viewNotes[dragnote].Align(cManager.tick);
+			if (viewNotes.ContainsKey(dragnote)) {
+				viewNotes[dragnote].Align(cManager.tick);
+			}
 		}
 	}
 

@@ -642,7 +642,7 @@ public class ChannelManager : MonoBehaviour {
     int currentIndex = 0;
     int i = 0;
     List<int> availableChannels = new List<int>();
-    for (int c = 0; c < 15; c++) {
+    for (int c = 0; c < 16; c++) {
       if (channels.ContainsKey(c)) {
         availableChannels.Add(c);
         if (c == defaultChannel) {

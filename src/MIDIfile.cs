@@ -65,11 +65,11 @@ public class MIDIfile {
 
     /// <summary>
     /// Returns false only when the header bytes do not match. If the stream ends while searching
-    /// for a track marker, ReadByte throws and the reader is left open.
+    /// for a track marker, ReadByte throws; the file is closed either way.
     /// </summary>
     public bool LoadTrack(int num = 0)
     {
-        FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
+        using FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
         binReader = new BinaryReader(fs);
 
         bool valid = true;
