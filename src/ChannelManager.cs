@@ -752,9 +752,9 @@ public class ChannelManager : MonoBehaviour {
   private void BuildUIKeys() {
     uiKeys.Clear();
     for (int i = 36; i < 96; i++) {
-      GameObject bocch = GameObject.Find(i.ToString());
-      if (bocch) {
-        uiKeys.Add(i, bocch.GetComponent<UINote>());
+      GameObject keyObject = GameObject.Find(i.ToString());
+      if (keyObject) {
+        uiKeys.Add(i, keyObject.GetComponent<UINote>());
       }
     }
   }
@@ -896,30 +896,30 @@ public class ChannelManager : MonoBehaviour {
   private Instrument GetInstrument(int midnum) {
     int instIndex = 255;
     int lowestAbove = 0;
-    int zeest = 255;
+    int lowestMidinum = 255;
     for (int i = 0; i < instruments.Count; i++) {
-      if (midnum > 72 && midnum < 81 && instruments[i].midinum > 72 && instruments[i].midinum < 81 && zeest > instruments[i].midinum) {
-        zeest = instruments[i].midinum;
+      if (midnum > 72 && midnum < 81 && instruments[i].midinum > 72 && instruments[i].midinum < 81 && lowestMidinum > instruments[i].midinum) {
+        lowestMidinum = instruments[i].midinum;
         lowestAbove = i;
       }
-      if (midnum > 64 && midnum < 73 && instruments[i].midinum > 64 && instruments[i].midinum < 73 && zeest > instruments[i].midinum) {
-        zeest = instruments[i].midinum;
+      if (midnum > 64 && midnum < 73 && instruments[i].midinum > 64 && instruments[i].midinum < 73 && lowestMidinum > instruments[i].midinum) {
+        lowestMidinum = instruments[i].midinum;
         lowestAbove = i;
       }
-      if (midnum > 56 && midnum < 65 && instruments[i].midinum > 56 && instruments[i].midinum < 65 && zeest > instruments[i].midinum) {
-        zeest = instruments[i].midinum;
+      if (midnum > 56 && midnum < 65 && instruments[i].midinum > 56 && instruments[i].midinum < 65 && lowestMidinum > instruments[i].midinum) {
+        lowestMidinum = instruments[i].midinum;
         lowestAbove = i;
       }
-      if (midnum > 40 && midnum < 49 && instruments[i].midinum > 40 && instruments[i].midinum < 49 && zeest > instruments[i].midinum) {
-        zeest = instruments[i].midinum;
+      if (midnum > 40 && midnum < 49 && instruments[i].midinum > 40 && instruments[i].midinum < 49 && lowestMidinum > instruments[i].midinum) {
+        lowestMidinum = instruments[i].midinum;
         lowestAbove = i;
       }
-      if (midnum > 32 && midnum < 41 && instruments[i].midinum > 32 && instruments[i].midinum < 41 && zeest > instruments[i].midinum) {
-        zeest = instruments[i].midinum;
+      if (midnum > 32 && midnum < 41 && instruments[i].midinum > 32 && instruments[i].midinum < 41 && lowestMidinum > instruments[i].midinum) {
+        lowestMidinum = instruments[i].midinum;
         lowestAbove = i;
       }
-      if (midnum > 24 && midnum < 33 && instruments[i].midinum > 24 && instruments[i].midinum < 33 && zeest > instruments[i].midinum) {
-        zeest = instruments[i].midinum;
+      if (midnum > 24 && midnum < 33 && instruments[i].midinum > 24 && instruments[i].midinum < 33 && lowestMidinum > instruments[i].midinum) {
+        lowestMidinum = instruments[i].midinum;
         lowestAbove = i;
       }
       if (midnum == instruments[i].midinum) {
@@ -927,7 +927,7 @@ public class ChannelManager : MonoBehaviour {
       }
     }
     if (instIndex == 255) {
-      if (zeest < 255) {
+      if (lowestMidinum < 255) {
         instIndex = lowestAbove;
       } else {
         instIndex = 1;
@@ -949,10 +949,10 @@ public class ChannelManager : MonoBehaviour {
   private void Extractdemo(string resName) {
     var fp = Application.persistentDataPath + "/" + resName + ".mid";
     if (!File.Exists(fp)) {
-      TextAsset _audio = Resources.Load("demo/" + resName) as TextAsset;
+      TextAsset demo = Resources.Load("demo/" + resName) as TextAsset;
       FileStream file = new FileStream(fp, FileMode.Create, FileAccess.Write);
       BinaryWriter binaryFile = new BinaryWriter(file);
-      binaryFile.Write(_audio.bytes);
+      binaryFile.Write(demo.bytes);
       binaryFile.Close();
     }
   }

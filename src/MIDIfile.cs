@@ -205,12 +205,12 @@ public class MIDIfile {
                         // minute, e.g. 500000 gives 60000000 / 500000 = 120.
                         if (tev == 0x51 && varQm[1] >= 3 && trackPos + 2 < tracks[trackNum].Length)
                         {
-                            int BPM = tracks[trackNum][trackPos] * 65536;
-                            BPM += tracks[trackNum][trackPos+1] * 256;
-                            BPM += tracks[trackNum][trackPos+2];
-                            if (BPM > 0)
+                            int microSQ = tracks[trackNum][trackPos] * 65536;
+                            microSQ += tracks[trackNum][trackPos+1] * 256;
+                            microSQ += tracks[trackNum][trackPos+2];
+                            if (microSQ > 0)
                             {
-                                ChannelManager.bpm = (60000000 / BPM);
+                                ChannelManager.bpm = (60000000 / microSQ);
                             }
                         }
                         trackPos += varQm[1];
