@@ -113,7 +113,7 @@ public class ChannelEditor : MonoBehaviour
 
 	void ReDraw()
 	{
-		float offset = ((cManager.tick-Mathf.Floor((float)cManager.tick/32f)*32f) * -zoommulti);
+		float offset = ((cManager.tick-Mathf.Floor(cManager.tick/32f)*32f) * -zoommulti);
 		noteGrid.localPosition = new Vector3(offset, noteGrid.localPosition.y, 0);
 		
 		// set all window notes to not "inview" before checking for change

@@ -446,8 +446,7 @@ public class ChannelManager : MonoBehaviour {
   }
 
   public void MakeNote(int semitone, int chann, int dur = 0) {
-    var t = tick;
-    Note myNote = new Note(semitone, dur, t, 96);
+    Note myNote = new Note(semitone, dur, tick, 96);
     PlayIt(myNote, chann);
     myNote.timeStart = Time.realtimeSinceStartup;
   }

@@ -88,8 +88,7 @@ public class InstrumentEditor : MonoBehaviour {
 			rt2.localScale = new Vector3(1,1,1);
 			SampleEntry se = go.GetComponent<SampleEntry>();
 			se.inum = selectedIn;
-			var myindex = i;
-			se.snum = myindex;
+			se.snum = i;
 			
 			cit -= 160;
 			

@@ -497,17 +497,17 @@ public class MIDIfile {
         foreach (KeyValuePair<int, Channel> ch in cManager.channels)
         {
             Channel c = ch.Value;
-            trackB.Add((byte)0x00);
+            trackB.Add(0x00);
             trackB.Add((byte)(0xC0 | c.number));
             trackB.Add((byte)c.instrument.midinum);
         }
         // Beats per minute are turned back into microseconds per quarter, e.g. 120 gives 500000,
         // and written as three big-endian bytes.
         int microSQ = 60000000 / ChannelManager.bpm;
-        trackB.Add((byte)0x00);
-        trackB.Add((byte)0xFF);
-        trackB.Add((byte)0x51);
-        trackB.Add((byte)0x03);
+        trackB.Add(0x00);
+        trackB.Add(0xFF);
+        trackB.Add(0x51);
+        trackB.Add(0x03);
         trackB.Add((byte)((microSQ & 0xFF0000) / 65536));
         trackB.Add((byte)((microSQ & 0xFF00) / 256));
         trackB.Add((byte)((microSQ & 0xFF)));
