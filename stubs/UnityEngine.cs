@@ -39,16 +39,12 @@ public class Object {
 		return copy;
 	}
 
-	// Takes the object out of the scene at once.
+	// Takes the game object out of the scene at once; the scripts destroy no lone component.
 	public static void Destroy(Object obj) {
-		if (obj is GameObject go) {
-			go.transform.parent = null;
-			Engine.roots.Remove(go.transform);
-			go.MarkDestroyed();
-		} else if (obj is Component c) {
-			c.gameObject.components.Remove(c);
-			c.destroyed = true;
-		}
+		GameObject go = (GameObject)obj;
+		go.transform.parent = null;
+		Engine.roots.Remove(go.transform);
+		go.MarkDestroyed();
 	}
 
 	public static void DontDestroyOnLoad(Object target) {
